@@ -185,6 +185,7 @@ namespace PPCMCheck
 			this.MToolBar.Buttons.Add(this.ExitButton);
 			this.MToolBar.Buttons.Add(this.AcctUpButton);
 			this.MToolBar.Buttons.Add(this.AcctDownButton);
+			this.MToolBar.Dock = System.Windows.Forms.DockStyle.Bottom;
 			this.MToolBar.ImageList = this.imageList1;
 			this.MToolBar.Name = "MToolBar";
 			this.MToolBar.ButtonClick += new System.Windows.Forms.ToolBarButtonClickEventHandler(this.MToolBar_ButtonClick);
@@ -266,7 +267,7 @@ namespace PPCMCheck
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
 			this.AutoScroll = true;
 			this.BackColor = System.Drawing.SystemColors.ControlDarkDark;
-			this.ClientSize = new System.Drawing.Size(240, 268);
+			this.ClientSize = new System.Drawing.Size(240, 296);
 			this.Controls.Add(this.StatusLabel);
 			this.Controls.Add(this.SubjectLabel);
 			this.Controls.Add(this.DateTimeLabel);

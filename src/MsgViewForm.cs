@@ -123,6 +123,7 @@ namespace PPCMCheck
 			this.Controls.Add(this.WordWrapCheckBox);
 			this.Controls.Add(this.SaveToFileButton);
 			this.Controls.Add(this.MsgViewTextBox);
+			this.Font = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Regular);
 			this.Location = new System.Drawing.Point(0, 0);
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;

@@ -250,6 +250,7 @@ namespace PPCMCheck
 			this.Controls.Add(this.UsernameTextBox);
 			this.Controls.Add(this.ServerTextBox);
 			this.Controls.Add(this.toolBar1);
+			this.Font = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Regular);
 			this.Location = new System.Drawing.Point(0, 0);
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
