@@ -556,8 +556,9 @@ namespace PPCMCheck
 					}							
 				}
 			}
-			catch ( Exception )
+			catch ( Exception e )
 			{
+				NOE="Error!  "+e.Message;
 			}
 
 			try
