@@ -37,9 +37,9 @@ namespace PPCMCheck.Tests
 			return message.Replace("\n", "\r\n").Length + " bytes";
 		}
 
-		void StartAt(string server, string password)
+		void StartAt(string password)
 		{
-			Account(0, "Home", server, "mailuser", password);
+			Account(0, "Home", "localhost", "mailuser", password);
 			Start();
 		}
 
@@ -61,7 +61,7 @@ namespace PPCMCheck.Tests
 		public void QueryListsTheSendersAndDescribesTheFirst()
 		{
 			LayMailbox(Alice, Bob);
-			StartAt("localhost", "mailpass");
+			StartAt("mailpass");
 			Query();
 			Assert.Equal(new[] { " Alice Example <alice@example.org>", " Bob Sample <bob@example.org>" }, Senders());
 			Assert.True(main.MsgSubjectListBox.Nodes[0].IsSelected);
@@ -75,7 +75,7 @@ namespace PPCMCheck.Tests
 		public void QueryEndsCleanlyOnAnEmptyMailboxAnUnreachableServerAndMissingSettings()
 		{
 			LayMailbox();
-			StartAt("localhost", "mailpass");
+			StartAt("mailpass");
 			Press("ListEMButton");
 			Pump(() => main.MsgSubjectListBox.Enabled);
 			Assert.Empty(main.MsgSubjectListBox.Nodes);
@@ -96,7 +96,7 @@ namespace PPCMCheck.Tests
 		public void WrongPasswordEndsTheQueryWithAnError()
 		{
 			LayMailbox(Alice);
-			StartAt("localhost", "wrong");
+			StartAt("wrong");
 			Query();
 			Assert.StartsWith("Error!", main.StatusLabel.Text);
 			Assert.Empty(main.MsgSubjectListBox.Nodes);
@@ -110,7 +110,7 @@ namespace PPCMCheck.Tests
 		public void SelectingAMessageShowsItsDetails()
 		{
 			LayMailbox(Alice, Bob);
-			StartAt("localhost", "mailpass");
+			StartAt("mailpass");
 			Query();
 			main.MsgSubjectListBox.SelectedNode = main.MsgSubjectListBox.Nodes[1];
 			Assert.Equal(" Build report", main.SubjectLabel.Text);
@@ -123,7 +123,7 @@ namespace PPCMCheck.Tests
 		{
 			LayMailbox(Alice, Bob);
 			SetReg("Wordwrap", "1");
-			StartAt("localhost", "mailpass");
+			StartAt("mailpass");
 			Query();
 			main.MsgSubjectListBox.SelectedNode = main.MsgSubjectListBox.Nodes[1];
 			string file = Path.Combine(Path.GetTempPath(), "ppcmcheck-saved-" + Guid.NewGuid().ToString("N") + ".txt");
@@ -173,7 +173,7 @@ namespace PPCMCheck.Tests
 		{
 			LayMailbox(Alice + string.Concat(Enumerable.Repeat(new string('y', 70) + "\n", 300)));
 			SetReg("MaxDownload", "1");
-			StartAt("localhost", "mailpass");
+			StartAt("mailpass");
 			Query();
 			int length = 0;
 			When<MsgViewForm>(v => Get<TextBox>(v, "MsgViewTextBox").Text.Length > 0, v => {
@@ -188,7 +188,7 @@ namespace PPCMCheck.Tests
 		public void DeleteRemovesTheCheckedMessages()
 		{
 			LayMailbox(Alice, Bob, Carol);
-			StartAt("localhost", "mailpass");
+			StartAt("mailpass");
 			Query();
 			List<string> said = Reply("OK");
 			Press("DeleteEMButton");
