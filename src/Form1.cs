@@ -546,10 +546,10 @@ namespace PPCMCheck
 			}
 			if(status == "MessageText:"){
 				// Drops the first line, which is the server's status line, and then the trailing
-				// ".\r\n" terminator. The message text must contain a "\r\n" and end with that
-				// three-character sequence.
+				// ".\r\n" terminator. A report without a status line (MailQ's "Error!") is shown
+				// as it is.
 				string mtemp = subject.Substring(subject.IndexOf("\r\n") + 2);
-				m_qmsg = mtemp.Substring(0, mtemp.Length - m_endSequence.Length);
+				m_qmsg = subject.IndexOf("\r\n") < 0 ? subject : mtemp.Substring(0, mtemp.Length - m_endSequence.Length);
 			}
 			if(status == "FINICODEQE:") {
 				JobInProgress = false;

@@ -169,6 +169,23 @@ namespace PPCMCheck.Tests
 		}
 
 		[Fact]
+		public void ViewShowsTheErrorWhenTheMessageCannotBeFetched()
+		{
+			LayMailbox(Alice);
+			StartAt("mailpass");
+			Query();
+			main.m_server = "127.0.0.2";
+			string text = null;
+			When<MsgViewForm>(v => Get<TextBox>(v, "MsgViewTextBox").Text.Length > 0, v => {
+				text = Get<TextBox>(v, "MsgViewTextBox").Text;
+				Get<Button>(v, "CloseButton").PerformClick();
+			});
+			Press("ViewEMButton");
+			Assert.Equal("Error!", text);
+			Assert.Equal("Home  1 msg(s)", main.StatusLabel.Text);
+		}
+
+		[Fact]
 		public void ViewWithMaxDownloadFetchesAboutTheLimit()
 		{
 			LayMailbox(Alice + string.Concat(Enumerable.Repeat(new string('y', 70) + "\n", 300)));
