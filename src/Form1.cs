@@ -548,8 +548,9 @@ namespace PPCMCheck
 				// Drops the first line, which is the server's status line, and then the trailing
 				// ".\r\n" terminator. A report without a status line (MailQ's "Error!") is shown
 				// as it is.
-				string mtemp = subject.Substring(subject.IndexOf("\r\n") + 2);
-				m_qmsg = subject.IndexOf("\r\n") < 0 ? subject : mtemp.Substring(0, mtemp.Length - m_endSequence.Length);
+				int eol = subject.IndexOf("\r\n");
+				string mtemp = subject.Substring(eol + 2);
+				m_qmsg = eol < 0 ? subject : mtemp.Substring(0, mtemp.Length - m_endSequence.Length);
 			}
 			if(status == "FINICODEQE:") {
 				JobInProgress = false;
