@@ -336,8 +336,10 @@ namespace PPCMCheck
 		
 		/// <summary>
 		/// Reads the given account slot from HKLM\Software\PPCMCheck. If the key is absent, the
-		/// exception is swallowed and the fields keep their previous values. Wordwrap and
-		/// MaxDownload are shared by all slots; a missing value converts to 0.
+		/// exception is swallowed and the fields keep their previous values; a value missing from
+		/// the slot reads as empty. A password saved by SaveSettings is unprotected, a plain one is
+		/// read as it is. Wordwrap and MaxDownload are shared by all slots; a missing value
+		/// converts to 0.
 		/// </summary>
 		public void LoadSettings(int snum)
 		{
@@ -354,10 +356,11 @@ namespace PPCMCheck
 			try {
 				Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine;
 				rk = rk.OpenSubKey(RegPath);
-				m_server = (String)rk.GetValue(sServer);
-				m_username = (String)rk.GetValue(sUsername);
-				m_password = (String)rk.GetValue(sPassword);
-				m_title = (String)rk.GetValue(sTitle);
+				m_server = (String)rk.GetValue(sServer, "");
+				m_username = (String)rk.GetValue(sUsername, "");
+				object password = rk.GetValue(sPassword, "");
+				m_password = (password is byte[]) ? System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect((byte[])password, null, System.Security.Cryptography.DataProtectionScope.CurrentUser)) : (String)password;
+				m_title = (String)rk.GetValue(sTitle, "");
 				retparam = (String)rk.GetValue(sWordwrap);
 				m_wordwrap = Convert.ToInt32(retparam);	
 				retparam = (String)rk.GetValue(sMaxDownload);
@@ -370,8 +373,8 @@ namespace PPCMCheck
 		
 		/// <summary>
 		/// Writes the slot and records it as the default account. Server, user name, password and
-		/// title are stored per slot, while Wordwrap and MaxDownload are written to the shared
-		/// values.
+		/// title are stored per slot, the password protected for the current user, while Wordwrap
+		/// and MaxDownload are written to the shared values.
 		/// </summary>
 		public void SaveSettings(int snum)
 		{
@@ -391,7 +394,7 @@ namespace PPCMCheck
 				rkey.SetValue(sDefaultAcct, snum.ToString());
 				rkey.SetValue(sServer, m_server);
 				rkey.SetValue(sUsername, m_username);
-				rkey.SetValue(sPassword, m_password);
+				rkey.SetValue(sPassword, System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(m_password), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
 				rkey.SetValue(sTitle, m_title);
 				rkey.SetValue(sWordwrap, m_wordwrap.ToString());
 				rkey.SetValue(sMaxDownload, m_maxDownload.ToString());

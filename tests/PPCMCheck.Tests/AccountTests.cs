@@ -21,6 +21,9 @@ namespace PPCMCheck.Tests
 			Start();
 			Assert.Equal("[6] ", main.Text);
 			Assert.Equal("PPCMCheck mail preview program", main.StatusLabel.Text);
+			System.Collections.Generic.List<string> said = Reply("OK");
+			Press("ListEMButton");
+			Assert.Equal(new[] { "You must enter proper mail account settings." }, said);
 		}
 
 		[Fact]
@@ -60,11 +63,16 @@ namespace PPCMCheck.Tests
 			Assert.Equal("mailuser", Reg("Username0"));
 			Assert.Equal("1", Reg("Wordwrap"));
 			Assert.Equal("1", Reg("MaxDownload"));
+			byte[] password = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\PPCMCheck").GetValue("Password0") as byte[];
+			Assert.NotNull(password);
+			Assert.DoesNotContain("mailpass", System.Text.Encoding.UTF8.GetString(password));
 			Assert.Single(deleted);
 			Assert.Equal("", Reg("Title1"));
 			Assert.Equal("", Reg("Server1"));
 			Assert.Equal("[3] Third", main.Text);
 			Assert.Equal("2", Reg("DefaultAcct"));
+			main.LoadSettings(0);
+			Assert.Equal("mailpass", main.m_password);
 		}
 
 		[Fact]
