@@ -105,6 +105,8 @@ namespace PPCMCheck
 		{
 			string dst="";
 			int a = src.IndexOf(constData);		
+			if(a<0)
+				return dst;
 			a=a+constData.Length;
 			ReadLine(a,src,ref dst);
 			dst = dst.Replace("\"","").ToString();
@@ -357,6 +359,7 @@ namespace PPCMCheck
 			}		
 			catch ( Exception )
 			{
+				KillNow();
 				((Form1)m_poppa).OnQueryEResults("MessageText:","Error!","","","",false);	
 			}	
 
@@ -563,6 +566,7 @@ namespace PPCMCheck
 
 			try
 			{		
+				socket.Close();
 				ipHost=null;
 				ipEnd=null;
 				socket = null;				
