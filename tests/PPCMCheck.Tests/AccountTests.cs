@@ -63,7 +63,7 @@ namespace PPCMCheck.Tests
 			Assert.Equal("mailuser", Reg("Username0"));
 			Assert.Equal("1", Reg("Wordwrap"));
 			Assert.Equal("1", Reg("MaxDownload"));
-			byte[] password = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\PPCMCheck").GetValue("Password0") as byte[];
+			byte[] password = Reg("Password0") as byte[];
 			Assert.NotNull(password);
 			Assert.DoesNotContain("mailpass", System.Text.Encoding.UTF8.GetString(password));
 			Assert.Single(deleted);

@@ -49,6 +49,18 @@ namespace PPCMCheck.Tests
 			Pump(() => main.MsgSubjectListBox.Enabled && !main.m_queryEMailsInProgress && main.SubjectLabel.Text != "");
 		}
 
+		/// <summary>Views the selected message and returns the viewer's text once it arrives.</summary>
+		string View()
+		{
+			string text = null;
+			When<MsgViewForm>(v => Get<TextBox>(v, "MsgViewTextBox").Text.Length > 0, v => {
+				text = Get<TextBox>(v, "MsgViewTextBox").Text;
+				Get<Button>(v, "CloseButton").PerformClick();
+			});
+			Press("ViewEMButton");
+			return text;
+		}
+
 		string[] Senders()
 		{
 			List<string> s = new List<string>();
@@ -175,13 +187,7 @@ namespace PPCMCheck.Tests
 			StartAt("mailpass");
 			Query();
 			main.m_server = "127.0.0.2";
-			string text = null;
-			When<MsgViewForm>(v => Get<TextBox>(v, "MsgViewTextBox").Text.Length > 0, v => {
-				text = Get<TextBox>(v, "MsgViewTextBox").Text;
-				Get<Button>(v, "CloseButton").PerformClick();
-			});
-			Press("ViewEMButton");
-			Assert.Equal("Error!", text);
+			Assert.Equal("Error!", View());
 			Assert.Equal("Home  1 msg(s)", main.StatusLabel.Text);
 		}
 
@@ -192,13 +198,7 @@ namespace PPCMCheck.Tests
 			SetReg("MaxDownload", "1");
 			StartAt("mailpass");
 			Query();
-			int length = 0;
-			When<MsgViewForm>(v => Get<TextBox>(v, "MsgViewTextBox").Text.Length > 0, v => {
-				length = Get<TextBox>(v, "MsgViewTextBox").Text.Length;
-				Get<Button>(v, "CloseButton").PerformClick();
-			});
-			Press("ViewEMButton");
-			Assert.InRange(length, main.m_maxDownloadSize - 100, main.m_maxDownloadSize + 1024);
+			Assert.InRange(View().Length, main.m_maxDownloadSize - 100, main.m_maxDownloadSize + 1024);
 		}
 
 		[Fact]

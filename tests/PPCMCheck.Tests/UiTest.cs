@@ -60,10 +60,10 @@ namespace PPCMCheck.Tests
 			k.Close();
 		}
 
-		protected static string Reg(string name)
+		protected static object Reg(string name)
 		{
 			RegistryKey k = Registry.LocalMachine.OpenSubKey(Key);
-			return k == null ? null : (string)k.GetValue(name);
+			return k == null ? null : k.GetValue(name);
 		}
 
 		protected void Start()
