@@ -70,8 +70,8 @@ namespace PPCMCheck
 			// A height of 192 means the screen runs at twice the designed 96 dpi. In that case the
 			// 32x32 image list is used. Both lists keep the same index order, so the button
 			// indices are identical in either branch.
-			const float smallscreendpi96 = 192.0F;
-			if (this.CurrentAutoScaleDimensions.Height == smallscreendpi96) {
+			const float highResDpi = 192.0F;
+			if (this.CurrentAutoScaleDimensions.Height == highResDpi) {
 				MToolBar.ImageList = imageList2;
 				this.ListEMButton.ImageIndex = 0;
 				this.ViewEMButton.ImageIndex = 1;

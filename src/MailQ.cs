@@ -268,7 +268,7 @@ namespace PPCMCheck
 				IPEndPoint ipEnd  = null;
 				socket = null;
 			
-				bool error=true;
+				bool connected=true;
 				
 				try
 				{
@@ -279,10 +279,10 @@ namespace PPCMCheck
 				}
 				catch
 				{
-					error=false;
+					connected=false;
 				}
 
-				if(error)
+				if(connected)
 				{
 					if(socket!=null)
 					{
@@ -382,7 +382,7 @@ namespace PPCMCheck
 		private void QueryE()
 		{
 			string 	buffy="";
-			string 	NOE="OKK";	//status code
+			string 	status="OKK";	//status code
 			int		numMsg=-1;
 
 			m_htFrom.Clear();
@@ -396,7 +396,7 @@ namespace PPCMCheck
 			socket = null;
 			try
 			{
-				bool error=true;
+				bool connected=true;
 				
 				try
 				{
@@ -407,11 +407,11 @@ namespace PPCMCheck
 				}
 				catch
 				{
-					error=false;
-					NOE="Error!  failed to connect";
+					connected=false;
+					status="Error!  failed to connect";
 				}
 
-				if(error)
+				if(connected)
 				{
 					if(socket!=null)
 					{
@@ -449,25 +449,25 @@ namespace PPCMCheck
 									}
 									else
 									{
-										NOE="Error!  "+buffy;
+										status="Error!  "+buffy;
 									}								
 	
 									((Form1)m_poppa).OnQueryNOEResults(buffy.Substring(0,buffy.Length-2));
 								}
 								else
 								{
-									NOE="Error!  "+buffy;
+									status="Error!  "+buffy;
 									numMsg=0;
 								}
 							}
 							else
 							{
-								NOE="Error!  "+buffy;
+								status="Error!  "+buffy;
 							}
 						}
 						else
 						{
-							NOE="Error! "+buffy;
+							status="Error! "+buffy;
 						}
 					}
 						
@@ -535,12 +535,12 @@ namespace PPCMCheck
 								}
 								else if( buffy.Substring(0,4).Equals("-ERR"))
 								{
-									NOE="Error!  "+buffy;
+									status="Error!  "+buffy;
 								}
 							}
 							else
 							{
-								NOE="Error!  "+buffy;
+								status="Error!  "+buffy;
 							}								
 						}//end for
 
@@ -561,7 +561,7 @@ namespace PPCMCheck
 			}
 			catch ( Exception e )
 			{
-				NOE="Error!  "+e.Message;
+				status="Error!  "+e.Message;
 			}
 
 			try
@@ -574,12 +574,12 @@ namespace PPCMCheck
 			catch
 			{}
 
-			if(!NOE.Substring(0,3).Equals("OKK")||numMsg == 0)
+			if(!status.Substring(0,3).Equals("OKK")||numMsg == 0)
 			{
-				if(NOE.Substring(0,3).Equals("OKK") && numMsg == 0)
+				if(status.Substring(0,3).Equals("OKK") && numMsg == 0)
 					((Form1)m_poppa).OnQueryEResults("DONEZERO:","","","","",true);	
 				else			
-					((Form1)m_poppa).OnQueryEResults("FINICODEQE:",NOE,"","","",true);	
+					((Form1)m_poppa).OnQueryEResults("FINICODEQE:",status,"","","",true);	
 			}
 		}
 
@@ -599,7 +599,7 @@ namespace PPCMCheck
 		{		
 				string	buffy="";	
 				bool go=false;
-				bool err=false;
+				bool deleted=false;
 				string retstr = "OKK";
 				
 				//--------------------------------
@@ -613,7 +613,7 @@ namespace PPCMCheck
 
 				socket = null;
 				
-				bool error=true;
+				bool connected=true;
 				
 				try
 				{
@@ -626,11 +626,11 @@ namespace PPCMCheck
 					}
 					catch
 					{
-						error=false;
+						connected=false;
 						retstr = "Error!  failed to connect";
 					}
 
-					if(error)
+					if(connected)
 					{
 						if(socket!=null)
 						{
@@ -705,7 +705,7 @@ namespace PPCMCheck
 							retstr = "Error! Following emails NOT deleted : "+failedlist;
 						}
 						else
-							err = true;
+							deleted = true;
 					}
 					catch
 					{
@@ -716,7 +716,7 @@ namespace PPCMCheck
 				//it is okay! to send quit
 				try
 				{ 
-					if(error && socket!=null)
+					if(connected && socket!=null)
 					{
 						sndMsg(quitcomm);
 					}
@@ -740,7 +740,7 @@ namespace PPCMCheck
 			catch
 				{}
 
-				if(err) //refresh if success
+				if(deleted) //refresh if success
 				{
 					QueryEMails(m_server,m_uname,m_pword);
 				}
