@@ -109,7 +109,7 @@ namespace PPCMCheck
 				return dst;
 			a=a+constData.Length;
 			ReadLine(a,src,ref dst);
-			dst = dst.Replace("\"","").ToString();
+			dst = dst.Replace("\"","");
 			return dst;
 		}
 
@@ -165,8 +165,7 @@ namespace PPCMCheck
 			}	
 
 			sb.Replace("\n..","\n.");	//dot-stuffing for beginning with '.'	
-			string strPacket = sb.ToString();
-			return strPacket;			 
+			return sb.ToString();
 		}
 
 		//-------------------------------------
@@ -206,8 +205,7 @@ namespace PPCMCheck
 			}while(totalBytes < ((Form1)m_poppa).m_maxDownloadSize);
 
 			sb.Replace("\n..","\n.");	//dot-stuffing for beginning with '.'	
-			string strPacket = sb.ToString();
-			return strPacket;
+			return sb.ToString();
 		}
 		
 		//--------------------------------------

@@ -377,7 +377,7 @@ namespace PPCMCheck
 			{
 				maxDownloadCheckBox.Checked=false;
 			}
-			AcctUpDown.Value=(decimal)(m_curracctnum+1);
+			AcctUpDown.Value=m_curracctnum+1;
 		}
 
 		private void SettingsDlg_Closing(object sender, System.ComponentModel.CancelEventArgs e)
